@@ -1,0 +1,30 @@
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SecurePocketStore.Tests
+{
+  public class CloseTest
+  {
+    [Fact]
+    public void SaveAndCloseWritesTheEncryptedStoreAndWipesMemory()
+    {
+      FormDriver.Run(driver =>
+      {
+        driver.Create("correct horse");
+        driver.Type("textBoxSecret", "pin 1111");
+        driver.Call("textBoxSecret_LostFocus");
+        driver.Call("buttonSave_Click");
+        Assert.True(driver.Form.IsDisposed);
+        Assert.Equal(8, new FileInfo(FormDriver.StoreIvFile).Length);
+        string store = Encoding.UTF8.GetString(File.ReadAllBytes(FormDriver.StoreFile));
+        Assert.DoesNotContain("First Item", store);
+        Assert.DoesNotContain("pin 1111", store);
+        Assert.Equal("AAAAAAAA", driver.Text("textBoxSecret"));
+        Assert.Equal(0, driver.Get<System.Data.DataSet>("ds").Tables[0].Rows.Count);
+        Assert.Empty(driver.Messages);
+      });
+    }
+  }
+}
