@@ -145,7 +145,7 @@ namespace SecurePocketStore {
 
          MemoryStream memoryStream = new MemoryStream();
          XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
-         dataSet.WriteXml(xmlTextWriter, System.Data.XmlWriteMode.DiffGram);
+         dataSet.WriteXml(xmlTextWriter, System.Data.XmlWriteMode.IgnoreSchema);
          if( File.Exists(fileStore) == true)
          {
             File.Delete(fileStore);
