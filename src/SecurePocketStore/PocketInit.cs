@@ -108,9 +108,8 @@ namespace SecurePocketStore
       // Required for Win Form Designer support
       InitializeComponent();
       // Only the first three characters are checked: a letter or underscore, then two of letters,
-      // digits or underscore. The range A-z also lets through the ASCII characters between Z and
-      // a.
-      regular           = new Regex(@"([a-zA-Z]|_){1}([a-zA-z0-9]|_){2}"); // Writers can do first character upper and lower case.
+      // digits or underscore.
+      regular           = new Regex(@"([a-zA-Z]|_){1}([a-zA-Z0-9]|_){2}"); // Writers can do first character upper and lower case.
       globalCounter     = defaultAttemptsValue;
       labelTimeLeft.Text = defaultExpiredValue.ToString();
       // The countdown starts at 10 ticks of 15000 ms, 150000 ms in all. Every user action resets
