@@ -792,7 +792,10 @@ namespace SecurePocketStore
       DataRow row = ds.Tables[SECRETS].Rows.Find(itemName);
       if (row != null)
       {
+        int index = comboBoxItems.SelectedIndex;
         ds.Tables[SECRETS].Rows.Remove(row);
+        // The list drops its selection with the row; the item that took its place is selected.
+        comboBoxItems.SelectedIndex = Math.Min(index, comboBoxItems.Items.Count - 1);
         result = true;
       }
       return result;
@@ -1068,7 +1071,11 @@ namespace SecurePocketStore
 
     private void textBoxCombo_LostFocus(object sender, System.EventArgs e)
     {
-      endAlterName();
+      // A click on Accept takes the focus before its Click runs; that Click ends the alteration.
+      if (ActiveControl != buttonAlter)
+      {
+        endAlterName();
+      }
     }
 
     private void comboBoxItems_SelectedIndexChanged(object sender, System.EventArgs e)

@@ -13,17 +13,30 @@ namespace SecurePocketStore.Tests
       FormDriver.Run(driver =>
       {
         driver.Create("correct horse");
+        driver.Focus("textBoxSecret");
         driver.Type("textBoxSecret", "pin 1111");
-        driver.Call("textBoxSecret_LostFocus");
-        driver.Call("buttonSave_Click");
+        driver.Click("buttonSave");
         Assert.True(driver.Form.IsDisposed);
         Assert.Equal(8, new FileInfo(FormDriver.StoreIvFile).Length);
         string store = Encoding.UTF8.GetString(File.ReadAllBytes(FormDriver.StoreFile));
         Assert.DoesNotContain("First Item", store);
         Assert.DoesNotContain("pin 1111", store);
         Assert.Equal("AAAAAAAA", driver.Text("textBoxSecret"));
+        Assert.Equal("AAAAAAAAAAAAA", driver.Get<EnhancedCrypto>("enhancedCrypto").Password);
         Assert.Equal(0, driver.Get<System.Data.DataSet>("ds").Tables[0].Rows.Count);
         Assert.Empty(driver.Messages);
+      });
+    }
+
+    [Fact]
+    public void CloseOnlyExitsWithoutWriting()
+    {
+      FormDriver.Run(driver =>
+      {
+        driver.Create("correct horse");
+        driver.Click("buttonClose");
+        Assert.True(driver.Form.IsDisposed);
+        Assert.False(File.Exists(FormDriver.StoreFile));
       });
     }
   }

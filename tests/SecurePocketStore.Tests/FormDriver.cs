@@ -98,13 +98,27 @@ namespace SecurePocketStore.Tests
     }
 
     /// <summary>Calls a handler of the form, such as buttonLogin_Click, as its event does.</summary>
-    public void Call(string handler, params DialogResult[] answers)
+    public void Call(string handler)
     {
+      typeof(PocketInit).GetMethod(handler, Private).Invoke(Form, new object[] { Form, EventArgs.Empty });
+      Application.DoEvents();
+    }
+
+    /// <summary>Clicks a button as a user does under Mono: the button takes the focus first.</summary>
+    public void Click(string button, params DialogResult[] answers)
+    {
+      Focus(button);
       foreach (DialogResult answer in answers)
       {
         Answers.Enqueue(answer);
       }
-      typeof(PocketInit).GetMethod(handler, Private).Invoke(Form, new object[] { Form, EventArgs.Empty });
+      Get<Button>(button).PerformClick();
+      Application.DoEvents();
+    }
+
+    public void Focus(string control)
+    {
+      Get<Control>(control).Focus();
       Application.DoEvents();
     }
 
@@ -116,10 +130,10 @@ namespace SecurePocketStore.Tests
       Call("buttonLogin_Click");
     }
 
-    public void Login(string passphrase, params DialogResult[] answers)
+    public void Login(string passphrase)
     {
       Type("textBoxPassword", passphrase);
-      Call("buttonLogin_Click", answers);
+      Call("buttonLogin_Click");
     }
 
     public ComboBox Items

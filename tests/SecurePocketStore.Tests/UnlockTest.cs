@@ -10,12 +10,12 @@ namespace SecurePocketStore.Tests
     private static void SaveStoreWithTwoSecrets(FormDriver driver)
     {
       driver.Create("correct horse");
+      driver.Focus("textBoxSecret");
       driver.Type("textBoxSecret", "pin 1111");
-      driver.Call("textBoxSecret_LostFocus");
-      driver.Items.SelectedIndex = 1;
+      driver.Click("buttonNext");
+      driver.Focus("textBoxSecret");
       driver.Type("textBoxSecret", "iban");
-      driver.Call("textBoxSecret_LostFocus");
-      driver.Call("buttonSave_Click");
+      driver.Click("buttonSave");
       driver.Start();
     }
 
