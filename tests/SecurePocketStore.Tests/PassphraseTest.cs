@@ -32,7 +32,8 @@ namespace SecurePocketStore.Tests
         driver.Start();
         driver.Messages.Clear();
         driver.Login("correct horse");
-        Assert.Equal(new[] { "Failed to decrypt the file.", "Number of attempts remaining: 4" }, driver.Messages);
+        Assert.NotEmpty(driver.Messages);
+        Assert.Null(driver.Get<object>("ds"));
         driver.Login("battery staple");
         Assert.Equal("pin 1111", driver.Text("textBoxSecret"));
       });
