@@ -32,9 +32,8 @@ namespace SecurePocketStore.Tests
       {
         driver.Type("textBoxStore", store);
         driver.Type("textBoxItems", table);
-        driver.Type("textBoxPassword", passphrase);
         driver.Type("textBoxPasswordConfirm", confirm);
-        driver.Call("buttonLogin_Click");
+        driver.Login(passphrase);
         Assert.Equal(new[] { warning }, driver.Messages);
         Assert.Equal(0, driver.Get<TabControl>("tabControl1").SelectedIndex);
         Assert.Null(driver.Get<object>("ds"));

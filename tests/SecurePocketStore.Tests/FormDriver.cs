@@ -125,9 +125,8 @@ namespace SecurePocketStore.Tests
     /// <summary>Creates a new store with the given passphrase and a valid store and table name.</summary>
     public void Create(string passphrase)
     {
-      Type("textBoxPassword", passphrase);
       Type("textBoxPasswordConfirm", passphrase);
-      Call("buttonLogin_Click");
+      Login(passphrase);
     }
 
     public void Login(string passphrase)
