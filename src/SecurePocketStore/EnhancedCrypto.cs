@@ -146,27 +146,27 @@ namespace SecurePocketStore {
          MemoryStream memoryStream = new MemoryStream();
          XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
          dataSet.WriteXml(xmlTextWriter, System.Data.XmlWriteMode.IgnoreSchema);
+         if (passPhrase.Length == 0) 
+         {
+            return false;
+         }         
+         memoryStream.Capacity = (int)memoryStream.Length;
+         decryptData = memoryStream.GetBuffer();
+         try 
+         {
+            encryptData = Crypto.Encrypt(passPhrase, decryptData, ref IV);
+         } 
+         catch (SystemException)
+         {
+            MessageBox.Show(messageEncryptFailed, titleCryptoFailed, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+            return false;
+         }
          if( File.Exists(fileStore) == true)
          {
             File.Delete(fileStore);
          }
          using (FileStream fileStream = File.OpenWrite(fileStore)) 
          {
-            if (passPhrase.Length == 0) 
-            {
-               return false;
-            }         
-            memoryStream.Capacity = (int)memoryStream.Length;
-            decryptData = memoryStream.GetBuffer();
-            try 
-            {
-               encryptData = Crypto.Encrypt(passPhrase, decryptData, ref IV);
-            } 
-            catch (SystemException)
-            {
-               MessageBox.Show(messageEncryptFailed, titleCryptoFailed, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
-               return false;
-            }
             fileStream.Write(encryptData, 0, encryptData.Length);
          }
             

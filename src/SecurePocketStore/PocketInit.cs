@@ -509,9 +509,13 @@ namespace SecurePocketStore
       labelTimeLeft.Text = String.Format("{0,-2:00}:{1,-2:00}",minutes, seconds);
     }
 
-    // Closes the Form due to inactivity
+    // Saves the store and closes the Form due to inactivity
     public void CloseApplication(object o, EventArgs e)
     {
+      // The secret currently shown is encrypted back into its row before the data set is
+      // written, so edits not yet committed by a focus change are still saved.
+      lostSecretFocus();
+      enhancedCrypto.WriteEncryptedDataToFile(ds);
       // Dispose(false) wipes the secret text, the crypto keys and the data set rows, but skips
       // base.Dispose. Application.Exit then ends the message loop.
       Dispose(false);
@@ -541,13 +545,8 @@ namespace SecurePocketStore
         // from running past the specified timeout
 
         threadingTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-        // This runs on the timer thread, not the UI thread. The secret currently shown is
-        // encrypted back into its row before the data set is written, so edits not yet committed
-        // by a focus change are still saved.
-        lostSecretFocus();
-        enhancedCrypto.WriteEncryptedDataToFile(ds);
-        // The form is closed through Invoke so that Dispose and Application.Exit run on the UI
-        // thread.
+        // The store is saved and the form closed through Invoke, so that the controls, the data
+        // set, Dispose and Application.Exit are touched only on the UI thread.
         Invoke(new EventHandler(CloseApplication));
       }
 
@@ -570,7 +569,11 @@ namespace SecurePocketStore
           // Find looks up the row by the primary key, which is the item name shown in the combo
           // box.
           DataRow row = ds.Tables[SECRETS].Rows.Find(comboBoxItems.Text);
-          row[DATA]=enhancedCrypto.EncryptBase64Data(textBoxSecret.Text);
+          // No row is selected while a new item is named, or after its name was refused.
+          if (row != null)
+          {
+            row[DATA]=enhancedCrypto.EncryptBase64Data(textBoxSecret.Text);
+          }
         }
       }
     }
@@ -1110,6 +1113,8 @@ namespace SecurePocketStore
     {
       beginAlterItemName(newItemName);
       textBoxSecret.Text="";
+      // The cleared secret belongs to the new item, so the previous item is deselected.
+      comboBoxItems.SelectedIndex = -1;
       startAddingNewRecord=true;
     }
 

@@ -29,6 +29,18 @@ namespace SecurePocketStore.Tests
     }
 
     [Fact]
+    public void AWriteThatCannotEncryptKeepsTheStoreOnDisk()
+    {
+      string store = Path.GetTempFileName();
+      File.WriteAllText(store, "saved");
+      EnhancedCrypto crypto = new EnhancedCrypto();
+      crypto.Store = store;
+      Assert.False(crypto.WriteEncryptedDataToFile(new System.Data.DataSet("Store")));
+      Assert.Equal("saved", File.ReadAllText(store));
+      File.Delete(store);
+    }
+
+    [Fact]
     public void CloseOnlyExitsWithoutWriting()
     {
       FormDriver.Run(driver =>

@@ -51,6 +51,8 @@ namespace SecurePocketStore.Tests
       FormDriver.Run(driver =>
       {
         driver.Create("correct horse");
+        driver.Focus("textBoxSecret");
+        driver.Type("textBoxSecret", "pin 1111");
         driver.Click("buttonNew");
         Assert.True(driver.Get<Control>("textBoxCombo").Visible);
         Assert.Equal("New Item", driver.Text("textBoxCombo"));
@@ -62,11 +64,15 @@ namespace SecurePocketStore.Tests
         Assert.Equal("Bank", driver.Items.Text);
         Assert.Empty(driver.Messages);
 
+        driver.Click("buttonFirst");
         driver.Click("buttonNew");
         driver.Type("textBoxCombo", "Second Item");
         driver.Focus("textBoxSecret");
         Assert.Equal(new[] { "Item with this name exists." }, driver.Messages);
         Assert.Equal(4, driver.Items.Items.Count);
+        driver.Click("buttonFirst");
+        Assert.Equal("First Item", driver.Items.Text);
+        Assert.Equal("pin 1111", driver.Text("textBoxSecret"));
       });
     }
 
