@@ -300,7 +300,8 @@ namespace Common {
          private const string CryptDll = "coredll.dll";
          private const string KernelDll = "coredll.dll";
 
-         public static readonly uint CALG_MD5 = (0x8003);
+         public static readonly uint  CALG_MD5     = 
+           (ALG_CLASS_HASH | ALG_TYPE_ANY | ALG_SID_MD5);
 
          public static readonly uint  CALG_DES     = 
            (ALG_CLASS_DATA_ENCRYPT | ALG_TYPE_BLOCK | ALG_SID_DES);
