@@ -17,8 +17,8 @@ namespace SecurePocketStore {
       private const string messageDecryptFailed = "Failed to decrypt the file.";
       private const string titleCryptoFailed    = "Cryptographic exception";
       private const string messageEncryptFailed = "Failed to encrypt the file";
-      private const string messageEncryptFailed1 = "Failed to encrypt the data Item";
-      private const string messageDecryptFailed1 = "Failed to decrypt the data Item";
+      private const string messageEncryptItemFailed = "Failed to encrypt the data Item";
+      private const string messageDecryptItemFailed = "Failed to decrypt the data Item";
 
       private byte[] IV;
       private byte[] decryptData;
@@ -77,12 +77,12 @@ namespace SecurePocketStore {
       {
          if (passPhrase.Length > 0) 
          {
-            StringBuilder _pass = new StringBuilder(passPhrase.Length);
+            StringBuilder overwrite = new StringBuilder(passPhrase.Length);
             for (int i = 0; i < passPhrase.Length; i++) 
             {
-               _pass.Append('A');
+               overwrite.Append('A');
             }
-            passPhrase = passPhrase.Replace(passPhrase, _pass.ToString());
+            passPhrase = passPhrase.Replace(passPhrase, overwrite.ToString());
             passPhrase.Remove(0, passPhrase.Length);
          }
 
@@ -107,12 +107,11 @@ namespace SecurePocketStore {
          try 
          {
             encryptData = Crypto.Encrypt(passPhraseItem, decryptData);
-            String base64data = Convert.ToBase64String( encryptData , 0 , encryptData.Length );
-            return base64data;
+            return Convert.ToBase64String( encryptData , 0 , encryptData.Length );
          } 
          catch (SystemException) 
          {
-            MessageBox.Show(messageEncryptFailed1, 
+            MessageBox.Show(messageEncryptItemFailed, 
                             titleCryptoFailed, 
                             MessageBoxButtons.OK, 
                             MessageBoxIcon.Error, 
@@ -134,7 +133,7 @@ namespace SecurePocketStore {
          } 
          catch (SystemException) 
          {
-            MessageBox.Show(messageDecryptFailed1, titleCryptoFailed, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+            MessageBox.Show(messageDecryptItemFailed, titleCryptoFailed, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
             return "";
          }
          return unicodeEncoding.GetString(decryptData, 0, decryptData.Length);
@@ -179,7 +178,7 @@ namespace SecurePocketStore {
 
       public MemoryStream ReadEncryptedDataFromFile() 
       {
-         int ret = -1;
+         int ivBytesRead = -1;
          MemoryStream memoryStream = new MemoryStream();
 
          if (passPhrase.Length == 0) 
@@ -190,22 +189,20 @@ namespace SecurePocketStore {
          {
             using (FileStream fileStream = File.OpenRead(fileStoreIv)) 
             { 
-               int i = (int)fileStream.Length;
-               if (i == 8) 
+               if (fileStream.Length == 8) 
                {
-                  ret = fileStream.Read(IV, 0, 8);
+                  ivBytesRead = fileStream.Read(IV, 0, 8);
                }
             }
          } 
          catch (IOException) 
          {          
-            ret = 0;
+            ivBytesRead = 0;
          }
 
          using (FileStream fileStream = File.OpenRead(fileStore)) 
          {
-            int j = (int)fileStream.Length;
-            encryptData = new byte[j];
+            encryptData = new byte[fileStream.Length];
                
             int bytesRead = fileStream.Read(encryptData, 0, (int)fileStream.Length);
             if (bytesRead != fileStream.Length) 
@@ -215,7 +212,7 @@ namespace SecurePocketStore {
             }
             try 
             {
-               if (ret == 8)
+               if (ivBytesRead == 8)
                {
                   decryptData = Crypto.Decrypt(passPhrase, encryptData, IV);
                }
