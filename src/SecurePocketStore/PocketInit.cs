@@ -69,7 +69,7 @@ namespace SecurePocketStore
     private System.Windows.Forms.Label labelPassword;
     private System.Windows.Forms.TextBox textBoxPassword;
     private System.Windows.Forms.Button buttonLogin;
-    private System.Windows.Forms.Label label6;
+    private System.Windows.Forms.Label labelSecret;
     private System.Windows.Forms.TextBox textBoxSecret;
     private System.Windows.Forms.Button buttonPrevious;
     private System.Windows.Forms.Button buttonNew;
@@ -77,7 +77,7 @@ namespace SecurePocketStore
     private System.Windows.Forms.Label labelPasswordConfirm;
     private System.Windows.Forms.TextBox textBoxCombo;
     private System.Windows.Forms.Button buttonAlter;
-    private System.Windows.Forms.Label label1;
+    private System.Windows.Forms.Label labelConfirmHint;
     private System.Windows.Forms.Button buttonDelete;
     private System.Windows.Forms.Button buttonSave;
     private System.Windows.Forms.Button buttonNext;
@@ -93,7 +93,7 @@ namespace SecurePocketStore
     private System.Windows.Forms.Label labelName;
     private System.Windows.Forms.PictureBox pictureBox1;
     private System.Windows.Forms.Label labelTimeLeft;
-    private System.Windows.Forms.Label label2;
+    private System.Windows.Forms.Label labelAutoExit;
     private System.Windows.Forms.CheckBox checkBoxWrap;
     private System.Windows.Forms.Button buttonClose;
     private System.Windows.Forms.ComboBox comboBoxItems;
@@ -177,7 +177,7 @@ namespace SecurePocketStore
       this.labelName = new System.Windows.Forms.Label();
       this.labelStore = new System.Windows.Forms.Label();
       this.textBoxStore = new System.Windows.Forms.TextBox();
-      this.label1 = new System.Windows.Forms.Label();
+      this.labelConfirmHint = new System.Windows.Forms.Label();
       this.buttonLogin = new System.Windows.Forms.Button();
       this.labelPasswordConfirm = new System.Windows.Forms.Label();
       this.textBoxPasswordConfirm = new System.Windows.Forms.TextBox();
@@ -186,7 +186,7 @@ namespace SecurePocketStore
       this.labelPassword = new System.Windows.Forms.Label();
       this.tabPageStore = new System.Windows.Forms.TabPage();
       this.checkBoxWrap = new System.Windows.Forms.CheckBox();
-      this.label2 = new System.Windows.Forms.Label();
+      this.labelAutoExit = new System.Windows.Forms.Label();
       this.labelTimeLeft = new System.Windows.Forms.Label();
       this.checkBoxSort = new System.Windows.Forms.CheckBox();
       this.buttonLast = new System.Windows.Forms.Button();
@@ -199,7 +199,7 @@ namespace SecurePocketStore
       this.buttonNext = new System.Windows.Forms.Button();
       this.buttonPrevious = new System.Windows.Forms.Button();
       this.textBoxSecret = new System.Windows.Forms.TextBox();
-      this.label6 = new System.Windows.Forms.Label();
+      this.labelSecret = new System.Windows.Forms.Label();
       this.comboBoxItems = new System.Windows.Forms.ComboBox();
       this.inputPanel1 = new Microsoft.WindowsCE.Forms.InputPanel();
       this.mainMenu1 = new System.Windows.Forms.MainMenu();
@@ -220,7 +220,7 @@ namespace SecurePocketStore
       this.tabPageOptions.Controls.Add(this.labelName);
       this.tabPageOptions.Controls.Add(this.labelStore);
       this.tabPageOptions.Controls.Add(this.textBoxStore);
-      this.tabPageOptions.Controls.Add(this.label1);
+      this.tabPageOptions.Controls.Add(this.labelConfirmHint);
       this.tabPageOptions.Controls.Add(this.buttonLogin);
       this.tabPageOptions.Controls.Add(this.labelPasswordConfirm);
       this.tabPageOptions.Controls.Add(this.textBoxPasswordConfirm);
@@ -262,13 +262,13 @@ namespace SecurePocketStore
       this.textBoxStore.Size = new System.Drawing.Size(80, 20);
       this.textBoxStore.Text = "MyStore";
       // 
-      // label1
+      // labelConfirmHint
       // 
-      this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular);
-      this.label1.ForeColor = System.Drawing.Color.Chocolate;
-      this.label1.Location = new System.Drawing.Point(4, 112);
-      this.label1.Size = new System.Drawing.Size(212, 16);
-      this.label1.Text = "Enter and confirm your passphrase.";
+      this.labelConfirmHint.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular);
+      this.labelConfirmHint.ForeColor = System.Drawing.Color.Chocolate;
+      this.labelConfirmHint.Location = new System.Drawing.Point(4, 112);
+      this.labelConfirmHint.Size = new System.Drawing.Size(212, 16);
+      this.labelConfirmHint.Text = "Enter and confirm your passphrase.";
       // 
       // buttonLogin
       // 
@@ -314,7 +314,7 @@ namespace SecurePocketStore
       // 
       this.tabPageStore.Controls.Add(this.buttonClose);
       this.tabPageStore.Controls.Add(this.checkBoxWrap);
-      this.tabPageStore.Controls.Add(this.label2);
+      this.tabPageStore.Controls.Add(this.labelAutoExit);
       this.tabPageStore.Controls.Add(this.labelTimeLeft);
       this.tabPageStore.Controls.Add(this.checkBoxSort);
       this.tabPageStore.Controls.Add(this.buttonLast);
@@ -327,7 +327,7 @@ namespace SecurePocketStore
       this.tabPageStore.Controls.Add(this.buttonNext);
       this.tabPageStore.Controls.Add(this.buttonPrevious);
       this.tabPageStore.Controls.Add(this.textBoxSecret);
-      this.tabPageStore.Controls.Add(this.label6);
+      this.tabPageStore.Controls.Add(this.labelSecret);
       this.tabPageStore.Controls.Add(this.comboBoxItems);
       this.tabPageStore.Location = new System.Drawing.Point(4, 4);
       this.tabPageStore.Size = new System.Drawing.Size(232, 246);
@@ -342,12 +342,12 @@ namespace SecurePocketStore
       this.checkBoxWrap.Text = "Word Wrap";
       this.checkBoxWrap.CheckStateChanged += new System.EventHandler(this.checkBoxWrap_CheckStateChanged);
       // 
-      // label2
+      // labelAutoExit
       // 
-      this.label2.Location = new System.Drawing.Point(32, 228);
-      this.label2.Size = new System.Drawing.Size(160, 16);
-      this.label2.Text = "Minutes left before autoexit: ";
-      this.label2.TextAlign = System.Drawing.ContentAlignment.TopRight;
+      this.labelAutoExit.Location = new System.Drawing.Point(32, 228);
+      this.labelAutoExit.Size = new System.Drawing.Size(160, 16);
+      this.labelAutoExit.Text = "Minutes left before autoexit: ";
+      this.labelAutoExit.TextAlign = System.Drawing.ContentAlignment.TopRight;
       // 
       // labelTimeLeft
       // 
@@ -442,13 +442,13 @@ namespace SecurePocketStore
       this.textBoxSecret.GotFocus += new System.EventHandler(this.textBoxSecret_GotFocus);
       this.textBoxSecret.TextChanged += new System.EventHandler(this.textBoxSecret_TextChanged);
       // 
-      // label6
+      // labelSecret
       // 
-      this.label6.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold);
-      this.label6.ForeColor = System.Drawing.Color.DarkGoldenrod;
-      this.label6.Location = new System.Drawing.Point(8, 36);
-      this.label6.Size = new System.Drawing.Size(64, 16);
-      this.label6.Text = "Secret:";
+      this.labelSecret.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold);
+      this.labelSecret.ForeColor = System.Drawing.Color.DarkGoldenrod;
+      this.labelSecret.Location = new System.Drawing.Point(8, 36);
+      this.labelSecret.Size = new System.Drawing.Size(64, 16);
+      this.labelSecret.Text = "Secret:";
       // 
       // comboBoxItems
       // 
@@ -684,7 +684,7 @@ namespace SecurePocketStore
     {
       labelPasswordConfirm.Visible = visible;
       textBoxPasswordConfirm.Visible = visible;
-      label1.Visible = visible;
+      labelConfirmHint.Visible = visible;
     }
 
     private void setVisibleStrongStoreName(bool visible)
