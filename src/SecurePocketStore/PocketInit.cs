@@ -52,10 +52,10 @@ namespace SecurePocketStore
     private const string messageWrongItems    = "Table Name either too short or does not match XML V1.0";
 
     private EnhancedCrypto enhancedCrypto;
-    private Regex regular;
+    private Regex namePattern;
     private System.Threading.Timer threadingTimer;
     private const int defaultAttemptsValue = 5;
-    private int globalCounter = defaultAttemptsValue;
+    private int attemptsRemaining = defaultAttemptsValue;
     private const int defaultExpiredValue  = 10;
     private const int timerInterval = 15000; //in milliseconds
     private int autoExit;
@@ -109,8 +109,8 @@ namespace SecurePocketStore
       InitializeComponent();
       // Only the first three characters are checked: a letter or underscore, then two of letters,
       // digits or underscore.
-      regular           = new Regex(@"([a-zA-Z]|_){1}([a-zA-Z0-9]|_){2}"); // Writers can do first character upper and lower case.
-      globalCounter     = defaultAttemptsValue;
+      namePattern       = new Regex(@"([a-zA-Z]|_){1}([a-zA-Z0-9]|_){2}"); // Writers can do first character upper and lower case.
+      attemptsRemaining = defaultAttemptsValue;
       labelTimeLeft.Text = defaultExpiredValue.ToString();
       // The countdown starts at 10 ticks of 15000 ms, 150000 ms in all. Every user action resets
       // autoExit to this value.
@@ -138,14 +138,14 @@ namespace SecurePocketStore
       {
         // A string of 'A' characters, the same length as the secret, is built to overwrite the
         // text box contents before disposal.
-        StringBuilder valid = new StringBuilder(textBoxSecret.Text.Length);
+        StringBuilder overwrite = new StringBuilder(textBoxSecret.Text.Length);
         for (int i = 0; i < textBoxSecret.Text.Length; i++)
         {
-          valid.Append('A');
+          overwrite.Append('A');
         }
         // The box is hidden first, so the overwrite is not shown on screen.
         textBoxSecret.Visible = false;
-        textBoxSecret.Text = textBoxSecret.Text.Replace(textBoxSecret.Text,valid.ToString());
+        textBoxSecret.Text = textBoxSecret.Text.Replace(textBoxSecret.Text,overwrite.ToString());
         textBoxSecret.Text.Remove(0,textBoxSecret.Text.Length);
       }
 
@@ -514,7 +514,7 @@ namespace SecurePocketStore
     {
       // The secret currently shown is encrypted back into its row before the data set is
       // written, so edits not yet committed by a focus change are still saved.
-      lostSecretFocus();
+      saveSecret();
       enhancedCrypto.WriteEncryptedDataToFile(ds);
       // Dispose(false) wipes the secret text, the crypto keys and the data set rows, but skips
       // base.Dispose. Application.Exit then ends the message loop.
@@ -533,7 +533,7 @@ namespace SecurePocketStore
 
     // The ThreadingTimerEventProcessor method contains the code that we
     // want to execute each time the threadingTimer is invoked.
-    private void ThreadingTimerEventProcessor(Object myObject)
+    private void ThreadingTimerEventProcessor(Object state)
     {
       // Let the Label display the remaining time
       Invoke(new EventHandler(DisplayTimeLeft));
@@ -557,7 +557,7 @@ namespace SecurePocketStore
       }
     }
 
-    private void lostSecretFocus()
+    private void saveSecret()
     {
       if (enhancedCrypto != null)
       {
@@ -607,34 +607,34 @@ namespace SecurePocketStore
         // The confirm box and the name fields are shown only when no store file exists yet, which
         // means a new store is being created. buttonLogin_Click uses this visibility to tell the
         // two modes apart.
-        bool setVisibility = File.Exists(fileStore);
-        setVisible(!setVisibility);
+        bool storeExists = File.Exists(fileStore);
+        setVisible(!storeExists);
 
         // no data-file created before
-        if (!setVisibility)
+        if (!storeExists)
         {
           // A first-time store gets random element names. Each one starts with a letter and
           // continues with 3 to 5 random bytes in Base64.
           Random generator = new Random((int) DateTime.Now.Ticks);
-          int sizeString = generator.Next(3,6);
+          int sizeStore = generator.Next(3,6);
           int sizeTable = generator.Next(3,6);
-          byte[] x = new byte[sizeString];
-          byte[] y = new byte[sizeTable];
+          byte[] storeBytes = new byte[sizeStore];
+          byte[] tableBytes = new byte[sizeTable];
           int index;
-          for(index = 0; index < sizeString; index++)
+          for(index = 0; index < sizeStore; index++)
           {
-            x[index] = (byte) generator.Next(48,125);
+            storeBytes[index] = (byte) generator.Next(48,125);
           }
           for(index = 0; index < sizeTable; index++)
           {
-            y[index] = (byte) generator.Next(48,125);
+            tableBytes[index] = (byte) generator.Next(48,125);
           }
 
           // Next(65,90) gives an upper-case letter from A to Y and Next(97,122) gives a lower-case
           // letter from a to y, since the upper bound is excluded. This satisfies the
           // leading-letter rule checked in buttonLogin_Click.
-          textBoxStore.Text = Convert.ToChar(generator.Next(65,90)) + Convert.ToBase64String(x,0,x.Length);
-          textBoxItems.Text = Convert.ToChar(generator.Next(97,122)) + Convert.ToBase64String(y,0,y.Length);
+          textBoxStore.Text = Convert.ToChar(generator.Next(65,90)) + Convert.ToBase64String(storeBytes,0,storeBytes.Length);
+          textBoxItems.Text = Convert.ToChar(generator.Next(97,122)) + Convert.ToBase64String(tableBytes,0,tableBytes.Length);
 
           // Base64 can contain '/', '+' and '=', which are not allowed in XML names. They are
           // replaced or removed so the text can be used as an element name.
@@ -734,20 +734,20 @@ namespace SecurePocketStore
 
     private bool initializeDataSetRows()
     {
-      DataRow x = ds.Tables[SECRETS].NewRow();
-      x[NAME] = "First Item";
-      x[DATA] = "";
-      ds.Tables[SECRETS].Rows.Add(x);
+      DataRow row = ds.Tables[SECRETS].NewRow();
+      row[NAME] = "First Item";
+      row[DATA] = "";
+      ds.Tables[SECRETS].Rows.Add(row);
 
-      x = ds.Tables[SECRETS].NewRow();
-      x[NAME] = "Second Item";
-      x[DATA] = "";
-      ds.Tables[SECRETS].Rows.Add(x);
+      row = ds.Tables[SECRETS].NewRow();
+      row[NAME] = "Second Item";
+      row[DATA] = "";
+      ds.Tables[SECRETS].Rows.Add(row);
 
-      x = ds.Tables[SECRETS].NewRow();
-      x[NAME] = "Third Item";
-      x[DATA] = "";
-      ds.Tables[SECRETS].Rows.Add(x);
+      row = ds.Tables[SECRETS].NewRow();
+      row[NAME] = "Third Item";
+      row[DATA] = "";
+      ds.Tables[SECRETS].Rows.Add(row);
       return true;
     }
 
@@ -898,12 +898,12 @@ namespace SecurePocketStore
       {
         // The Substring call is safe because the length is checked first. The match is made on the
         // prefix only, so later characters are not validated.
-        if (textBoxStore.Text.Length < 3 || ! regular.IsMatch(textBoxStore.Text.Substring(0,3)))
+        if (textBoxStore.Text.Length < 3 || ! namePattern.IsMatch(textBoxStore.Text.Substring(0,3)))
         {
           MessageBox.Show(messageWrongStore, titleWeak,MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
           return;
         }
-        else if (textBoxItems.Text.Length < 3 || ! regular.IsMatch(textBoxItems.Text.Substring(0,3)))
+        else if (textBoxItems.Text.Length < 3 || ! namePattern.IsMatch(textBoxItems.Text.Substring(0,3)))
         {
           MessageBox.Show(messageWrongItems, titleWeak,MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
           return;
@@ -996,10 +996,10 @@ namespace SecurePocketStore
           {
             // After defaultAttemptsValue (5) failed attempts the store file is deleted. The
             // counter lives only in memory, so it starts again at 5 when the app restarts.
-            globalCounter--;
+            attemptsRemaining--;
             // When the count reaches zero, execution falls through with ds still null, so the
             // final block closes the form.
-            if (globalCounter==0)
+            if (attemptsRemaining==0)
             {
               if (File.Exists(fileStore))
               {
@@ -1009,7 +1009,7 @@ namespace SecurePocketStore
             }
             else
             {
-              string message = messageWarning + globalCounter.ToString();
+              string message = messageWarning + attemptsRemaining.ToString();
               MessageBox.Show(message, titleWarning,MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
               tabControl1.SelectedIndex=0;
               enhancedCrypto.CleanUp();
@@ -1104,7 +1104,7 @@ namespace SecurePocketStore
 
     private void textBoxSecret_LostFocus(object sender, System.EventArgs e)
     {
-      lostSecretFocus();
+      saveSecret();
       inputPanel1.Enabled=false;
       autoExit = defaultExpiredValue * timerInterval;
     }
@@ -1236,16 +1236,16 @@ namespace SecurePocketStore
       autoExit = defaultExpiredValue * timerInterval;
       if (portraitMode)
       {
-        int bounds = this.Bounds.Height;
+        int formHeight = this.Bounds.Height;
         if (inputPanel1.Enabled)
         {
           // In portrait mode the tab control is shrunk by the height of the soft input panel so
           // that it does not cover the controls.
-          tabControl1.Height = bounds - inputPanel1.Bounds.Height;
+          tabControl1.Height = formHeight - inputPanel1.Bounds.Height;
         }
         else
         {
-          tabControl1.Height = bounds;
+          tabControl1.Height = formHeight;
         }
       }
     }
@@ -1259,13 +1259,13 @@ namespace SecurePocketStore
     private void Form_GotFocus(object sender, System.EventArgs e)
     {
       // Adapt Window automatically to its Orientation
-      int prod = this.Bottom + this.Top;
-      int sum  = this.Left + this.Right;
+      int topPlusBottom = this.Bottom + this.Top;
+      int leftPlusRight = this.Left + this.Right;
 
       // The orientation is taken from the form's edges. Top + Bottom and Left + Right equal the
       // screen height and width only when the form starts at 0,0, here 320x240 or 240x320. Any
       // other size leaves the layout unchanged.
-      if (prod == 320 && sum == 240)
+      if (topPlusBottom == 320 && leftPlusRight == 240)
       {
         //Portrait Mode
         textBoxSecret.Width = 224;
@@ -1278,7 +1278,7 @@ namespace SecurePocketStore
         checkBoxWrap.Location = new System.Drawing.Point(112, 208);
         portraitMode = true;
       }
-      else if (prod == 240 && sum == 320)
+      else if (topPlusBottom == 240 && leftPlusRight == 320)
       {
         //LandscapeMode
         textBoxSecret.Width = 304;
