@@ -849,7 +849,7 @@ namespace SecurePocketStore
       {
         selectedIndexChangedRefuse=true;
         DataRowView oldRow = (DataRowView)comboBoxItems.SelectedItem;
-        ((DataRowView)comboBoxItems.SelectedItem)[NAME]=textBoxCombo.Text;
+        oldRow[NAME]=textBoxCombo.Text;
         ds.Tables[SECRETS].AcceptChanges();
         // The selection is restored to the same row view after the rename, because the list may
         // reorder.
@@ -937,8 +937,7 @@ namespace SecurePocketStore
           {
             try
             {
-              Stream responseStream = memStream;
-              TextReader streamRead = new StreamReader(responseStream, System.Text.Encoding.UTF8, true);
+              TextReader streamRead = new StreamReader(memStream, System.Text.Encoding.UTF8, true);
               XmlTextReader xmlTLoad = new XmlTextReader(streamRead);
               xmlTLoad.XmlResolver = null;
 
@@ -970,8 +969,8 @@ namespace SecurePocketStore
                 setVisiblePasswords(false);
 
                 // Rewind for reading from beginning
-                responseStream.Position=0;
-                streamRead = new StreamReader(responseStream, System.Text.Encoding.UTF8, true);
+                memStream.Position=0;
+                streamRead = new StreamReader(memStream, System.Text.Encoding.UTF8, true);
                 xmlTLoad = new XmlTextReader(streamRead);
                 xmlTLoad.XmlResolver = null;
                 // selectedIndexChangedRefuse suppresses decryption inside the combo box handler
@@ -1009,8 +1008,7 @@ namespace SecurePocketStore
             }
             else
             {
-              string message = messageWarning + attemptsRemaining.ToString();
-              MessageBox.Show(message, titleWarning,MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+              MessageBox.Show(messageWarning + attemptsRemaining.ToString(), titleWarning,MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
               tabControl1.SelectedIndex=0;
               enhancedCrypto.CleanUp();
               return;
@@ -1086,8 +1084,7 @@ namespace SecurePocketStore
       autoExit = defaultExpiredValue * timerInterval;
       if (ds.Tables[SECRETS].Rows.Count > 0 && selectedIndexChangedRefuse==false)
       {
-        int iSelected = comboBoxItems.SelectedIndex;
-        if (iSelected < 0) return;
+        if (comboBoxItems.SelectedIndex < 0) return;
         // An empty string stored as DATA marks an item that has never been saved. It is shown as
         // blank rather than passed to decryption.
         if (((String) comboBoxItems.SelectedValue).Length > 0)
@@ -1177,8 +1174,7 @@ namespace SecurePocketStore
 
     private void buttonPrevious_Click(object sender, System.EventArgs e)
     {
-      int iSelect = comboBoxItems.SelectedIndex;
-      if (iSelect > 0)
+      if (comboBoxItems.SelectedIndex > 0)
       {
         comboBoxItems.SelectedIndex-=1;
       }
@@ -1186,8 +1182,7 @@ namespace SecurePocketStore
 
     private void buttonNext_Click(object sender, System.EventArgs e)
     {
-      int iSelect = comboBoxItems.SelectedIndex;
-      if (iSelect < comboBoxItems.Items.Count - 1)
+      if (comboBoxItems.SelectedIndex < comboBoxItems.Items.Count - 1)
       {
         comboBoxItems.SelectedIndex+=1;
       }
